@@ -18,6 +18,10 @@ namespace SolneTix
 
         private readonly List<Pair> pairs = new List<Pair>();
 
+        // A copy of the model doesn't carry the private pairs, so it captures its own while it is
+        // still in its rest pose.
+        private void Awake() => Setup(gameObject);
+
         public void Setup(GameObject root)
         {
             pairs.Clear();
