@@ -98,7 +98,7 @@ namespace SolneTix
 
         static PlayerLoopSystem.UpdateFunction GetTickDelegate()
         {
-            if (tickAll == null) tickAll = (PlayerLoopSystem.UpdateFunction)TickAll;
+            if (tickAll == null) tickAll = TickAll;
             return tickAll;
         }
 
