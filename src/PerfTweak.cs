@@ -47,7 +47,6 @@ namespace SolneTix
             if (_applied == 0)
             {
                 Renderer[] rs = GetComponentsInChildren<Renderer>(true);
-                int n = 0;
                 int blendshapesFreed = 0;
                 for (int i = 0; i < rs.Length; i++)
                 {
@@ -65,9 +64,8 @@ namespace SolneTix
                                 sm.sharedMesh.ClearBlendShapes();
                         }
                     }
-                    n++;
                 }
-                if (Plugin.Log != null) Plugin.Log.LogInfo("[Perf] " + name + " renderers=" + n + " blendshapesCleared=" + blendshapesFreed);
+                if (Plugin.Log != null) Plugin.Log.LogInfo("[Perf] " + name + " renderers=" + rs.Length + " blendshapesCleared=" + blendshapesFreed);
             }
             _applied++;
 

@@ -18,8 +18,7 @@ namespace SolneTix
             foreach (Renderer r in rs)
             {
                 // The search stops at the first matching material anywhere in the hierarchy.
-                Material[] sm = r.sharedMaterials;
-                foreach (Material m in sm)
+                foreach (Material m in r.sharedMaterials)
                 {
                     if (m != null && m.shader != null && m.shader.name.StartsWith("HDRP/"))
                     {
